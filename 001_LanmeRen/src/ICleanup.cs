@@ -1,0 +1,7 @@
+namespace LanmeRen
+{
+    public interface ICleanup
+    {
+        void DoCleanUp();
+    }
+}

@@ -1,0 +1,10 @@
+using Xamarin.Forms;
+
+namespace LanmeRen
+{
+    internal interface IPageLifetime
+    {
+        void NavPop();
+        void NavPush();
+    }
+}
