@@ -2,16 +2,20 @@ using System;
 
 namespace LanmeRen
 {
-    interface ISocketInterface
+    /// <summary>
+    /// Each platform supplies its own socket implementation, and shared code raises no events
+    /// itself; subscribers must tolerate events arriving from whichever thread the platform uses.
+    /// </summary>
+    public interface ISocketInterface
     {
-        void StartUp();
-        void Connect(string address, int port);
-        void Shutdown();
         event EventHandler<bool> backChannelConnectStatus;
-        event EventHandler<string> dataPushed;
-        event EventHandler<int> serverDisconnectEvent;
         event EventHandler<bool> networkConnectivityAvailable;
-
-
+        event EventHandler<string> dataPushed;
+        event EventHandler<int>    serverDisconnectEvent;
+        void Connect(string addr, int port);
+        void Shutdown();
+        void Send(string data);
+        void StartUp();
+        string GetIPAddress(string rawAddr);
     }
 }

@@ -57,7 +57,7 @@ namespace LanmeRen
             }
             catch (Exception e)
             {
-                Helpers.MiscUtils.DebugException(String.Format("PostServerMsg:{0}", e.Message));
+                MiscUtils.DebugException(String.Format("PostServerMsg:{0}", e.Message));
             }
         }
 
@@ -93,7 +93,7 @@ namespace LanmeRen
                 }
                 catch (Exception ex)
                 {
-                    Helpers.MiscUtils.DebugException(String.Format("SockServ.InvokeOnUiThreadAsync:{0}", ex.Message));
+                    MiscUtils.DebugException(String.Format("SockServ.InvokeOnUiThreadAsync:{0}", ex.Message));
                     tcs.SetException(ex);
                 }
             });
