@@ -2,6 +2,7 @@ using Xamarin.Forms;
 using Android.Content;
 using Android.Content.PM;
 
+[assembly: Dependency(typeof(LanmeRen.Droid.Android_AppInfoServer))]
 
 namespace LanmeRen.Droid
 {

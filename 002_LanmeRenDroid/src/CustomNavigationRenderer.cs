@@ -2,6 +2,7 @@ using Android.Graphics.Drawables;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(NavigationPage), typeof(LanmeRen.Droid.CustomNavigationRenderer))]
 namespace LanmeRen.Droid
 {
     public class CustomNavigationRenderer: NavigationRenderer

@@ -13,7 +13,7 @@ namespace LanmeRen.Droid
     /// Handling ScreenSize and Orientation changes here keeps the activity from being recreated on
     /// rotation, so the dp sizes read in OnCreate stay the startup values.
     /// </summary>
-    [Activity(Theme = "@style/MainTheme", Label = "@string/ApplicationName", Icon = "@drawable/solvetor_logo", ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation)]
+    [Activity(MainLauncher = true, Theme = "@style/MainTheme", Label = "@string/ApplicationName", Icon = "@drawable/solvetor_logo", ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation)]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsApplicationActivity
     {
         NetworkConnectivity _receiver;
