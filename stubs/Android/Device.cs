@@ -181,10 +181,10 @@ namespace Android.StandIn
         static string DescribeDialog(object dialog)
         {
             if (dialog is AlertArguments alert)
-                return string.Format("alert: {0} / {1} [{2}]{3}", alert.Title, alert.Message, alert.Accept,
-                    alert.Cancel == null ? "" : " [" + alert.Cancel + "]");
+                return string.Format("alert: {0} / {1}{2}{3}", OneLine(alert.Title), OneLine(alert.Message),
+                    alert.Accept == null ? "" : " [" + alert.Accept + "]", alert.Cancel == null ? "" : " [" + alert.Cancel + "]");
             var sheet = (ActionSheetArguments)dialog;
-            return string.Format("action sheet: {0} {1} [{2}]", sheet.Title,
+            return string.Format("action sheet: {0} {1} [{2}]", OneLine(sheet.Title),
                 string.Join(" ", sheet.Buttons.Select(b => "[" + b + "]")), sheet.Cancel);
         }
 
@@ -492,7 +492,10 @@ namespace Android.StandIn
             if (dialog is AlertArguments alert)
                 alert.SetResult(text == alert.Accept);
             else if (dialog is ActionSheetArguments sheet)
-                sheet.SetResult(text);
+            {
+                var buttons = sheet.Buttons.Append(sheet.Cancel).Where(b => b != null).ToList();
+                sheet.SetResult(buttons.FirstOrDefault(b => b == text) ?? buttons.FirstOrDefault(b => b.Contains(text, StringComparison.OrdinalIgnoreCase)) ?? text);
+            }
             else
                 Print("answer: no alert is open");
         }

@@ -135,7 +135,7 @@ namespace SolvetorServer
                 case 19:
                     return SearchByCode(p[0], int.Parse(p[1]));
                 case 20:
-                    var readers = _site.Locations.SelectMany(l => l.Devices.Where(d => d.Reader && d.Name.Contains(data, StringComparison.OrdinalIgnoreCase))
+                    var readers = _site.Locations.SelectMany(l => l.Devices.Where(d => d.Name.Contains(data, StringComparison.OrdinalIgnoreCase))
                         .Select(d => string.Format("{0}|{1}|{2}", d.Name, l.Number, d.Number))).ToList();
                     return readers.Count == 0 ? "-No reader matches " + data : string.Join("~", readers);
                 case 21:
@@ -204,7 +204,7 @@ namespace SolvetorServer
             foreach (Event e in events)
                 session.EventsSent.Add(e.Id);
             // The colour goes out in blue-green-red order.
-            return string.Join("~|~", events.Select(e => string.Format("{0}{1}{2}{3} {4} {5} {6}", e.Alarm ? '!' : '^',
+            return string.Join("~|~", events.Select(e => string.Format("{0}{1}{2}{3}{4} {5} {6}", e.Alarm ? '!' : '^',
                 e.Color.Substring(4, 2), e.Color.Substring(2, 2), e.Color.Substring(0, 2), Time(e.Time), ReaderName(e), e.Text)
                 + (string.IsNullOrEmpty(e.Holder) ? "" : " " + e.Holder)));
         }
