@@ -254,7 +254,9 @@ namespace Android.StandIn
             List<Page> chain = SyncShown();
             items = new List<Shown>();
             entryCount = 0;
-            var lines = new List<string> { "----" };
+            var lines = new List<string> { string.Format("---- screen {0}, action-bar icon {1}",
+                activity.Window.Flags.HasFlag(Android.Views.WindowManagerFlags.KeepScreenOn) ? "kept on" : "may turn off",
+                activity.ActionBar.Icon is Android.Graphics.Drawables.ColorDrawable icon && icon.Color.A == 0 ? "cleared" : "shown") };
             if (chain.Count == 0)
                 return lines;
             Page front = chain[chain.Count - 1];
