@@ -119,8 +119,6 @@ namespace Android.StandIn
 
         public static void LoadApplication(Android.App.Activity owner, Xamarin.Forms.Application application)
         {
-            if (!(Xamarin.Forms.Device.PlatformServices?.RuntimePlatform == Xamarin.Forms.Device.Android))
-                throw new InvalidOperationException("Forms.Init must run first");
             MessagingCenter.Subscribe<Page, AlertArguments>(owner, Page.AlertSignalName, (page, args) => OpenDialog(args));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(owner, Page.ActionSheetSignalName, (page, args) => OpenDialog(args));
         }
