@@ -176,9 +176,9 @@ namespace LanmeRen
         {
             DebugOut("OnSleep");
             base.OnSleep();
-            isOnSleepDisconnect = true;
             if (IsUserLoggedIn)
             {
+                isOnSleepDisconnect = true;
                 Logout();
             }
         }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Linq;
 using Xunit;
 
 namespace LanmeRen.Tests
@@ -88,7 +89,9 @@ namespace LanmeRen.Tests
             string output = phone.Run(Phone.LoggedIn("sleep", "resume"));
 
             Assert.Contains("title:  SOLVETOR Mobile", Phone.After(output, "resume"));
-            Assert.Contains("row: Lock All Doors", phone.Run(Phone.Login));
+            string again = phone.Run(new[] { "sleep", "resume" }.Concat(Phone.LoggedIn("back", "answer Logout", "wait button: Login")).ToArray());
+            Assert.Contains("row: Lock All Doors", again);
+            Assert.Contains("title:  SOLVETOR Mobile", Phone.After(again, "wait button: Login"));
         }
 
         [Fact]
