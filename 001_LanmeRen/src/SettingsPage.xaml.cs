@@ -110,7 +110,7 @@ namespace LanmeRen
 
         private async void OnSaveButtonClicked(object sender, EventArgs e)
         {
-            if (ipAddress.Text == null)
+            if (string.IsNullOrWhiteSpace(ipAddress.Text))
             {
                 Settings.AddressSettings = ipAddress.Placeholder.Trim();
             }
@@ -119,7 +119,7 @@ namespace LanmeRen
                 Settings.AddressSettings = ipAddress.Text.Trim();
             }
 
-            if (ipPort.Text == null)
+            if (string.IsNullOrWhiteSpace(ipPort.Text))
             {
                 Settings.PortSettings = ipPort.Placeholder;
             }
@@ -128,7 +128,7 @@ namespace LanmeRen
                 Settings.PortSettings = ipPort.Text;
             }
 
-            if (historyLength.Text == null)
+            if (string.IsNullOrWhiteSpace(historyLength.Text))
             {
                 Settings.HistorySettings = historyLength.Placeholder;
             }
@@ -137,7 +137,7 @@ namespace LanmeRen
                 Settings.HistorySettings = historyLength.Text;
             }
 
-            if (numLogEntries.Text == null)
+            if (string.IsNullOrWhiteSpace(numLogEntries.Text))
             {
                 Settings.LogSizeSettings = numLogEntries.Placeholder;
             }

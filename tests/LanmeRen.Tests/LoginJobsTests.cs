@@ -28,7 +28,7 @@ namespace LanmeRen.Tests
             using var server = new Server();
             using var phone = new Phone(server);
 
-            string saved = phone.Run("tap holo_gears", "type 3 24", "type 4 5", "tap logout.png", "answer OK");
+            string saved = phone.Run("tap holo_gears", "type 2 1", "type 2 ", "type 3 24", "type 4 5", "tap logout.png", "answer OK");
             Assert.Contains("alert:  / Settings were saved. [OK]", saved);
             Assert.Contains("title:  SOLVETOR Mobile", Phone.After(saved, "answer OK"));
 
