@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -92,15 +93,13 @@ namespace LanmeRen
 					NavigateTo(e.SelectedItem as MenuItem);
 				};
 
-				// Must run before Detail is set, which looks up the HotKeyPage instance in
-				// Children.
+				// Must run before Detail is set, which shows the first page in Children.
 				numberOfPages = PopulatePages(accessType);
 
 				Master = menuPage;
 
-				// Throws when access lacks bit 1, since HotKeyPage is then never created; the
-				// catch below only logs it.
-				Detail = new MyNavigationPage(Children[typeof(HotKeyPage)])
+				// The first page the access allows, in menu order: Commands when access has bit 1.
+				Detail = new MyNavigationPage(Children.Values.First())
 				{
 					BarBackgroundColor = Color.Red,
 					BarTextColor = Color.White,

@@ -52,6 +52,10 @@ namespace LanmeRen.Tests
             string again = phone.Run("type 2 solvetor", "tap Login", "wait Commands");
             Assert.Contains("entry 1:  (admin)", Phone.After(again, "type 2 solvetor"));
             Assert.Contains("title:   Commands", Phone.After(again, "wait Commands"));
+
+            string guard = Phone.After(phone.Run("type 1 guard", "type 2 guard1", "tap Login", "wait Events"), "wait Events");
+            Assert.Contains("title:   Events", guard);
+            Assert.Contains("Access Denied Carol King", guard);
         }
 
         [Fact]
