@@ -288,6 +288,7 @@ namespace LanmeRen
     /// </summary>
     void ScheduleTimeout(int seconds)
     {
+      StopTimeout();
       _SearchTimer = new Timer(seconds, new SearchArgs("dummy arg"));
       _SearchTimer.Elapsed += TimeoutHandler;
       _handleTimeout = FinalTimeoutHandler;
@@ -768,6 +769,7 @@ namespace LanmeRen
       string validStr;
       if (MiscUtils.ErrorWasReturned(data, "OnGetLogByCodeResponse", out validStr, true))
       {
+        StopTimeout();
         await DisplayAlert("Server Encountered an Error", "Please Retry Operation\n (OnGetLogByCodeResponse)", "OK");
         busy(false);
         return;
@@ -778,6 +780,7 @@ namespace LanmeRen
       // or the index throws.
       if (data[0] == '-')
       {
+        StopTimeout();
         busy(false);
         await DisplayAlert(null,
         string.Format("Search Parameter '{0}' was not found", _searchBar.Text), "OK");
@@ -906,6 +909,7 @@ namespace LanmeRen
       string validStr;
       if (MiscUtils.ErrorWasReturned(data, "OnGetLogByNameResponse", out validStr, true))
       {
+        StopTimeout();
         await DisplayAlert("Server Encountered an Error", "Please Retry Operation\n (OnGetLogByNameResponse)", "OK");
         busy(false);
         return;
@@ -914,6 +918,7 @@ namespace LanmeRen
 
       if (data[0] == '-')
       {
+        StopTimeout();
         busy(false);
         await DisplayAlert(null, string.Format("Search Parameter '{0}' was not found", _searchBar.Text), "OK");
       }
@@ -1053,6 +1058,7 @@ namespace LanmeRen
       string validStr;
       if (MiscUtils.ErrorWasReturned(data, "OnGetLogByDeviceResponse", out validStr, true))
       {
+        StopTimeout();
         await DisplayAlert("Server Encountered an Error", "Please Retry Operation\n (OnGetLogByDeviceResponse)", "OK");
         busy(false);
         return;
@@ -1060,6 +1066,7 @@ namespace LanmeRen
 
       if (data[0] == '-')
       {
+        StopTimeout();
         busy(false);
         await DisplayAlert(null,
         string.Format("Search Parameter '{0}' was not found", _searchBar.Text), "OK");
@@ -1102,10 +1109,10 @@ namespace LanmeRen
           {
             busy(true);
             // nameList is built in the same order as name_id_pairs, so the chosen text's index
-            // picks the matching pair. IndexOf gives -1 if the text is not found.
+            // picks the matching pair. IndexOf gives -1 if the text is not found, and nothing is sent.
             int x = Array.IndexOf(nameList, action);
 
-            if (x < name_id_pairs.Length)
+            if (x >= 0 && x < name_id_pairs.Length)
             {
               //{ 'd', deviceId, lastLogId }
               string[] val = name_id_pairs[x].Split(del2, StringSplitOptions.RemoveEmptyEntries);

@@ -78,7 +78,8 @@ namespace LanmeRen.Tests
             using var phone = new Phone(server);
 
             string output = phone.Run(Search("type 1 door", "pick Reader", "wait Select to Refine", "answer Back Door, L:1, D:1", "wait Timestamp",
-                "type 1 server", "pick Code", "answer OK", "pick Reader", "wait Server Room at"));
+                "type 1 server", "pick Code", "answer OK", "pick Reader", "wait Server Room at",
+                "type 1 door", "pick Code", "answer OK", "pick Reader", "wait Select to Refine", "answer Nowhere", "show"));
 
             Assert.Contains("action sheet: Select to Refine Search [Front Door, L:1, D:0] [Back Door, L:1, D:1] [Cancel]", Phone.After(output, "wait Select to Refine"));
             string results = Phone.After(output, "wait Timestamp");
@@ -88,6 +89,7 @@ namespace LanmeRen.Tests
             string empty = Phone.After(output, "wait Server Room at");
             Assert.Contains("label: Reader Server Room at Main Office", empty);
             Assert.DoesNotContain("row:", empty);
+            Assert.DoesNotContain("exception", output.Substring(output.LastIndexOf("> answer Nowhere")));
         }
     }
 }
