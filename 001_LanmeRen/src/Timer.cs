@@ -9,6 +9,7 @@ namespace LanmeRen
     {
         volatile bool _isRunning;
         volatile int _waitTime;
+        volatile int _runs;
 
         Task ThreadTask;
         EventArgs args;
@@ -60,16 +61,21 @@ namespace LanmeRen
         {
 
             IsRunning = true;
-            ThreadTask = new Task( () => TimerTask());
+            int run = ++_runs;
+            ThreadTask = new Task( () => TimerTask(run));
             ThreadTask.Start();
 
 
         }
 
-        private async void TimerTask()
+        /// <summary>
+        /// Each Start gives its loop a new run number, so a loop that Stop ended cannot go on beside
+        /// the one a later Start begins.
+        /// </summary>
+        private async void TimerTask(int run)
         {
             int seconds = 0;
-            while (IsRunning)
+            while (IsRunning && run == _runs)
             {
                 if (seconds != 0 && seconds % WaitTime == 0)
                 {
@@ -83,7 +89,7 @@ namespace LanmeRen
         public void Stop()
         {
             IsRunning = false;
-            while (!ThreadTask.IsCompleted)
+            while (ThreadTask != null && !ThreadTask.IsCompleted)
             {
                 Task.Delay(10);
             }

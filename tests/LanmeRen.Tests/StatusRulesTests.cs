@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using LanmeRen;
 using Xunit;
 
@@ -107,6 +108,24 @@ namespace LanmeRen.Tests
         public void GetStateWithoutImagesGivesNoIcon()
         {
             Assert.Equal("", IoPage.GetState(IoPoint.IoStateType.On, new[] { "a.png", "b.png" }));
+        }
+
+        [Fact]
+        public void TimerStoppedAndStartedAgainRunsOneLoop()
+        {
+            var timer = new Timer(1);
+            int elapsed = 0;
+            var first = new ManualResetEventSlim();
+            timer.Elapsed += (s, e) => { Interlocked.Increment(ref elapsed); first.Set(); };
+
+            timer.Start();
+            Assert.True(first.Wait(10000));
+            timer.Stop();
+            timer.Start();
+            Thread.Sleep(2600);
+            timer.Stop();
+
+            Assert.InRange(elapsed, 1, 3);
         }
 
         [Fact]
