@@ -208,14 +208,18 @@ namespace LanmeRen
                     _filterLabel.FontSize = 12;
                     if (!isDeviceSelect)
                     {
-                        _filterLabel.Text = string.Format($"{loc}\nAll Devices");
+                        _filterLabel.Text = $"{loc}\nAll Devices";
                         _filterDevice = 0xff;
                     }
                     else
                     {
                         _filterDevice = n;
-                        _filterLabel.Text = string.Format($"{loc}\n{x[1]}");
+                        _filterLabel.Text = $"{loc}\n{x[1]}";
                     }
+                    // The lists are loaded again under the new filter.
+                    _events.Clear();
+                    _alarms.Clear();
+                    SendEventRefreshRequest();
                     _verticalView.Children.Add(_eventList);
                     _filterButton.IsEnabled = true;
                 }

@@ -28,6 +28,7 @@ namespace SolvetorServer
         {
             public User User;
             public HashSet<int> EventsSent = new HashSet<int>();
+            public string EventsFilter;
         }
 
         readonly object _lock = new object();
@@ -197,6 +198,13 @@ namespace SolvetorServer
         string GetEvents(Session session, double hours, int loc, int dev)
         {
             DateTime since = DateTime.Now.AddHours(-hours);
+            // A new location or device filter starts the session's events afresh.
+            string filter = loc + "|" + dev;
+            if (filter != session.EventsFilter)
+            {
+                session.EventsSent.Clear();
+                session.EventsFilter = filter;
+            }
             var events = _site.Events.Where(e => e.Time >= since && (loc == 255 || e.Location == loc) && (dev == 255 || e.Device == dev)
                 && !session.EventsSent.Contains(e.Id)).OrderBy(e => e.Time).ToList();
             if (events.Count == 0)

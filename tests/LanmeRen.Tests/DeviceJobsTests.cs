@@ -29,7 +29,7 @@ namespace LanmeRen.Tests
             using var phone = new Phone(server);
 
             string output = phone.Run(Phone.LoggedIn("menu", "tap Events", "wait Carol King", "tap Alarms", "tap Events",
-                "tap Filter", "tap Main Office", "tap Back Door"));
+                "tap Filter", "tap Main Office", "tap Back Door", "wait Bob Walker"));
 
             string events = Phone.After(output, "wait Carol King");
             Assert.Contains("Front Door Access Denied Carol King {Orange}", events);
@@ -41,6 +41,9 @@ namespace LanmeRen.Tests
             Assert.Contains("title: Events", Phone.After(output, "tap Events"));
             Assert.Contains("row: 1: Back Door", Phone.After(output, "tap Main Office"));
             Assert.Contains("label: Main Office /  Back Door", Phone.After(output, "tap Back Door"));
+            string filtered = Phone.After(output, "wait Bob Walker");
+            Assert.Contains("Back Door Access Granted Bob Walker", filtered);
+            Assert.DoesNotContain("Carol King", filtered);
         }
 
         [Fact]
