@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using Xamarin.Forms;
 
 namespace LanmeRen
@@ -65,6 +66,9 @@ namespace LanmeRen
                 _doorItems.Clear();
                 if (_doorDevice != null)
                 {
+                    _doorDevice.StatusChanged -= this.OnDoorDeviceStatusChange;
+                    foreach (IoPoint pt in _doorDevice.inputs.Values.Concat(_doorDevice.outputs.Values))
+                        pt.SearchStatusChanged -= this.OnDoorIoStatusChanged;
                     // Only the first IoItem found is removed, and the loop breaks right after
                     // Remove so the enumeration is never advanced over a modified collection.
                     foreach (var source in _doorDevice.EventSource)
@@ -573,11 +577,13 @@ namespace LanmeRen
 
                     return;
                 }
-                // On error the same FindReader request is sent again, which repeats for as long as
-                // the server keeps returning errors.
+                // On error the same FindReader request is sent once more; a second error is only
+                // logged above.
                 App.instance.netManager.RegisterCmdResponseDelegates(SolvetorServiceManager.MobileCommands.FindReader, OnFindReaderResponse);
 
-                App.instance.netManager.ExecuteCmd(_outstandingCmd.cmd, _outstandingCmd.parm);
+                ExecParm retry = _outstandingCmd;
+                _outstandingCmd = null;
+                App.instance.netManager.ExecuteCmd(retry.cmd, retry.parm);
             }
         }
     }
