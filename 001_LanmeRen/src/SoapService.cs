@@ -260,7 +260,7 @@ namespace LanmeRen
                 {
                     CloseClient(client);
                 }
-                int newTime = _sendTimeOut.Seconds + 1;
+                int newTime = (int)_sendTimeOut.TotalSeconds + 1;
                 _sendTimeOut = new TimeSpan(0, 0, newTime);
                 SendMessage();
                 return true;
