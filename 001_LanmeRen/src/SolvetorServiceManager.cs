@@ -224,6 +224,7 @@ namespace LanmeRen
                 }
                 _shutDownTask._is = true;
                 _shutdownSync.Wait(20000);
+                _shutdownSync.Reset();
             }
 
             soapService.Reset();
