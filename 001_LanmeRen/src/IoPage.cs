@@ -99,8 +99,8 @@ namespace LanmeRen {
                 break;
             }
 
-            // Any state not listed leaves imgIdx at -1, which would index outside the array.
-            DoChangeState((IoItem)sender, imageStates[imgIdx]);
+            // A state not listed (imgIdx -1) or beyond the images supplied gets no icon, as in GetState.
+            DoChangeState((IoItem)sender, imgIdx >= 0 && imgIdx < imageStates.Length ? imageStates[imgIdx] : "");
           };
           _ioItems.Add(newIO);
         }
