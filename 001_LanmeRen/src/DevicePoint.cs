@@ -37,10 +37,10 @@ namespace LanmeRen
         public void SetStatus(char status)
         {
             bool newStatus = (status == '1');
-            // _alarmChanged is never cleared here, so after one alarm flip every later SetStatus
-            // call raises StatusChanged, even without a change.
+            // An alarm flip raises StatusChanged once, even without a change of state.
             if ((newStatus != State)||(_alarmChanged))
             {
+                _alarmChanged = false;
                 State = newStatus;
                 if (StatusChanged != null)
                 {

@@ -117,12 +117,12 @@ namespace LanmeRen {
     void OnHotkeyConfigure(string data) {
       try {
 
-        // Each reply is one page of hotkeys; a reply containing "-1" ends the paging loop.
+        // Each reply is one page of hotkeys; a reply starting with "-1" ends the paging loop.
         if (!MiscUtils.ErrorWasReturned(data, "OnHotkeyConfigure", out _, false))
           if (data.Length > 0) {
             char[] dsplit = { '|', '~' };
-            // Any "-1" in the text stops the fetch, even when it appears inside an entry.
-            if (!data.Contains("-1")) {
+            // Only the end marker stops the fetch; an entry's own "-1" does not.
+            if (!data.StartsWith("-1")) {
               // The trailing delimiter is trimmed first so splitting does not produce an empty
               // final element.
               data = MiscUtils.TrimDelimiter(data, dsplit[0]);

@@ -91,6 +91,7 @@ namespace LanmeRen
         // when done loading - turn off update timer and busy indicator
         private void OnLoginComplete(object sender, EventArgs args)
         {
+            ((App)Application.Current).connectBackChannel -= OnLoginComplete;
             MiscUtils.InvokeOnUiThreadAsync(() => DoLoginComplete());
         }
         ///<summary>

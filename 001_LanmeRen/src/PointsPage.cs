@@ -751,9 +751,8 @@ namespace LanmeRen
         {
             try
             {
-                // The check only covers two fields, but stat[2] is read below; a missing third
-                // field throws and is caught.
-                if (stat.Length < 2)
+                // A sentence without its third field is ignored.
+                if (stat.Length < 3)
                     return;
                 int loc = 0;
                 if (!int.TryParse(stat[1], out loc))
@@ -781,7 +780,7 @@ namespace LanmeRen
         {
             try
             {
-                if (stat.Length < 3)
+                if (stat.Length < 4)
                     return;
                 int loc = 0;
                 if (!int.TryParse(stat[1], out loc))
@@ -814,7 +813,7 @@ namespace LanmeRen
         {
             try
             {
-                if (stat.Length < 3)
+                if (stat.Length < 4)
                     return;
                 int loc = 0;
                 if (!int.TryParse(stat[1], out loc))
