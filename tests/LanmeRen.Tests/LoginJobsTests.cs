@@ -64,9 +64,9 @@ namespace LanmeRen.Tests
             using var server = new Server();
             using var phone = new Phone(server);
 
-            string output = phone.Run("type 1 admin", "type 2 wrong", "tap Login", "type 1 clerk", "type 2 clerk1", "tap Login", "answer OK");
+            string output = phone.Run("type 1 admin", "type 2 wrong", "tap Login", "wait LOGIN FAILED!", "type 1 clerk", "type 2 clerk1", "tap Login", "wait UNAUTHORIZED", "answer OK");
 
-            string wrong = Phone.After(output, "tap Login");
+            string wrong = Phone.After(output, "wait UNAUTHORIZED");
             Assert.Contains("alert: UNAUTHORIZED / Mobile access for this user is not authorized [OK]", wrong);
             string first = output.Substring(output.IndexOf("> tap Login"), output.IndexOf("> type 1 clerk") - output.IndexOf("> tap Login"));
             Assert.Contains("label: LOGIN FAILED!", first);
