@@ -24,7 +24,7 @@ namespace LanmeRen.Droid
 
         public void StartUp()
         {
-            MainActivity.GetInstance().GetNetworkMonitor().networkConnnectivityChangedEvent += (sender, e) =>
+            MainActivity.GetInstance().GetNetworkMonitor().networkConnectivityChangedEvent += (sender, e) =>
             {
                 networkConnectivityAvailable?.Invoke(this, e.isWifi || e.isMobile);
             };

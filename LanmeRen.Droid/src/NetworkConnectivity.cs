@@ -14,7 +14,7 @@ namespace LanmeRen.Droid
 
         private ConnectivityManager _connectivityManager;
 
-        public event EventHandler<NetworkConnectivityEventArgs> networkConnnectivityChangedEvent;
+        public event EventHandler<NetworkConnectivityEventArgs> networkConnectivityChangedEvent;
 
         public NetworkConnectivity()
         {
@@ -41,7 +41,7 @@ namespace LanmeRen.Droid
         public override void OnReceive(Context context, Intent intent)
         {
             // With no subscribers the broadcast is ignored and no connectivity query runs.
-            if (networkConnnectivityChangedEvent != null)
+            if (networkConnectivityChangedEvent != null)
             {
                 // Both states are read at delivery time, not taken from the intent, so Wi-Fi and
                 // mobile can both be true or both false.
@@ -50,7 +50,7 @@ namespace LanmeRen.Droid
                     isWifi = isWifi(),
                     isMobile = isMobile()
                 };
-                networkConnnectivityChangedEvent(this, args);
+                networkConnectivityChangedEvent(this, args);
             }
         }
     }

@@ -295,16 +295,16 @@ namespace LanmeRen
                     DeviceButton btn = (DeviceButton)sender;
                     if (btn.Device != null)
                     {
-                        MyCarouselPage tabbedPage = new MyCarouselPage(new List<ContentPage>() {
+                        MyCarouselPage carouselPage = new MyCarouselPage(new List<ContentPage>() {
                         new IoPage(_MyLocation, btn.Device.DeviceNo, "Inputs", InputImages, ((DevicePoint)btn.Device).inputs, InputUserAction),
                         new DoorViewPage(_MyLocation, btn.Device.DeviceNo, btn.Device.State),
                         new IoPage(_MyLocation, btn.Device.DeviceNo, "Outputs", OutputImages, ((DevicePoint)btn.Device).outputs, OutputUserAction)});
-                        tabbedPage.Title = String.Format("Device {0} IO Status", btn.Device.DeviceNo);
+                        carouselPage.Title = String.Format("Device {0} IO Status", btn.Device.DeviceNo);
                         // Opens on the door view, which is the middle page between inputs and
                         // outputs.
-                        tabbedPage.SetCurrentPage(1);
+                        carouselPage.SetCurrentPage(1);
 
-                        await Navigation.PushAsync(tabbedPage);
+                        await Navigation.PushAsync(carouselPage);
                     }
                 }
                 else

@@ -403,27 +403,27 @@ namespace LanmeRen
         {
             try
             { 
-                var ii = (IoItem)e.Item;
+                var tappedItem = (IoItem)e.Item;
                 // Row 0 is the reader, whose ioKey holds the location number.
                 int loc = _doorItems[0].ioKey;              
 
                 string key = "";
-                switch (ii.id)
+                switch (tappedItem.id)
                 {
                     case 0: // Reader tapped
                         key = await _parentPage.DisplayActionSheet("Reader Actions", "Cancel", null, ReaderActionOptions);
-                        SendUserReaderCommand(key, ii);
+                        SendUserReaderCommand(key, tappedItem);
                         break;
                     case 1:// Output 1 tapped
                         // ioKey holds the point number, such as 1, 7 or 8, so it looks up the
                         // matching dictionary entry.
-                        OutputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.outputs[(int)ii.ioKey]);
+                        OutputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.outputs[(int)tappedItem.ioKey]);
                         break;
                     case 2:// Input 7 tapped
-                        InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[(int)ii.ioKey]);
+                        InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[(int)tappedItem.ioKey]);
                         break;
                     case 3:// Input 8 tapped
-                        InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[(int)ii.ioKey]);
+                        InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[(int)tappedItem.ioKey]);
                         break;
                 }
 

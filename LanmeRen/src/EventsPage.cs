@@ -171,11 +171,11 @@ namespace LanmeRen
             if (((ListView)sender).SelectedItem != null)
             {
                 ((ListView)sender).SelectedItem = null; //Deselect object
-                // Rows read "No: Name"; the "*" rows fail the parse and mean all. x[1] keeps the
-                // space that follows the colon.
-                string[] x = item.DisplayText.Split(new char[] { ':' });
+                // Rows read "No: Name"; the "*" rows fail the parse and mean all. fields[1] keeps
+                // the space that follows the colon.
+                string[] fields = item.DisplayText.Split(new char[] { ':' });
 
-                bool isDeviceSelect = int.TryParse(x[0], out int n);
+                bool isDeviceSelect = int.TryParse(fields[0], out int n);
                 bool isLocationAdjust = _filterLabel.Text.Contains("Location");
                 // Choosing "All Locations" falls through to the else branch, which sets all
                 // devices and skips the device stage.
@@ -214,7 +214,7 @@ namespace LanmeRen
                     else
                     {
                         _filterDevice = n;
-                        _filterLabel.Text = $"{loc}\n{x[1]}";
+                        _filterLabel.Text = $"{loc}\n{fields[1]}";
                     }
                     // The lists are loaded again under the new filter.
                     _events.Clear();

@@ -38,14 +38,14 @@ namespace LanmeRen
 			{
 				BackButtonEnabled = true;
 
-				var octService = DependencyService.Get<IAppInfoService>();
-				string img1 = octService.ResourceName((int)FileSrc.HELP_MENU);
-				string img2 = octService.ResourceName((int)FileSrc.LOGOUT);
-				string img3 = octService.ResourceName((int)FileSrc.NETWORK_MENU);
+				var appInfo = DependencyService.Get<IAppInfoService>();
+				string helpIcon = appInfo.ResourceName((int)FileSrc.HELP_MENU);
+				string logoutIcon = appInfo.ResourceName((int)FileSrc.LOGOUT);
+				string networkIcon = appInfo.ResourceName((int)FileSrc.NETWORK_MENU);
 
                 toolbarItemLogout = new ToolbarItem()
                 {
-                    Icon = new FileImageSource() { File = img2 },
+                    Icon = new FileImageSource() { File = logoutIcon },
                     Text = "Logout"
                 };
                 
@@ -53,14 +53,14 @@ namespace LanmeRen
 
                 toolbarItemHelp = new ToolbarItem()
                 {
-                    Icon = new FileImageSource() { File = img1 },
+                    Icon = new FileImageSource() { File = helpIcon },
                     Text = "Help"
                 };
 				toolbarItemHelp.Clicked += OnMenuUpButtonClicked;
 
                 toolbarItemNetwork = new ToolbarItem()
 				{
-					Icon = new FileImageSource() { File = img3 },
+					Icon = new FileImageSource() { File = networkIcon },
 					Text = "Network"
 				};
 

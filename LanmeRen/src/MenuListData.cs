@@ -10,14 +10,14 @@ namespace LanmeRen
 		/// </summary>
 		public MenuListData(int access)
 		{
-			var octService = DependencyService.Get<IAppInfoService>();
-			string menuIcon = octService.ResourceName(0);
+			var appInfo = DependencyService.Get<IAppInfoService>();
+			string menuIcon = appInfo.ResourceName(0);
 			if ((access & 1) > 0)
 			{
 				Add(new MenuItem()
 				{
 					Title = "Commands",
-					IconSource = octService.ResourceName((int)FileSrc.COMMAND_MENU),
+					IconSource = appInfo.ResourceName((int)FileSrc.COMMAND_MENU),
 					TargetType = typeof(HotKeyPage)
 				});
 			}
@@ -27,7 +27,7 @@ namespace LanmeRen
 				Add(new MenuItem()
 				{
 					Title = "Events",
-					IconSource = octService.ResourceName((int)FileSrc.EVENT_MENU),
+					IconSource = appInfo.ResourceName((int)FileSrc.EVENT_MENU),
 					TargetType = typeof(EventsPage)
 				});
 			}
@@ -37,7 +37,7 @@ namespace LanmeRen
 				Add(new MenuItem()
 				{
 					Title = "Locations",
-					IconSource = octService.ResourceName((int)FileSrc.LOCATION_MENU),
+					IconSource = appInfo.ResourceName((int)FileSrc.LOCATION_MENU),
 					TargetType = typeof(PointsPage)
 				});
 			}
@@ -47,7 +47,7 @@ namespace LanmeRen
 				Add(new MenuItem()
 				{
 					Title = "Search",
-					IconSource = octService.ResourceName((int)FileSrc.SEARCH_MENU),
+					IconSource = appInfo.ResourceName((int)FileSrc.SEARCH_MENU),
 					TargetType = typeof(SearchPage)
 				});
 			}
@@ -56,7 +56,7 @@ namespace LanmeRen
 			Add(new MenuItem()
 			{
 				Title = "Settings",
-				IconSource = octService.ResourceName((int)FileSrc.SETTINGS_MENU),
+				IconSource = appInfo.ResourceName((int)FileSrc.SETTINGS_MENU),
 				TargetType = typeof(SettingsPage)
 			});
 		}

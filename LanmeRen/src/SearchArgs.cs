@@ -9,9 +9,9 @@ namespace LanmeRen
     public class SearchArgs : EventArgs
     {
         public string searchParm { get; private set; }
-        public SearchArgs (string x )
+        public SearchArgs (string parm)
         {
-            searchParm = x;
+            searchParm = parm;
         }
     }                        
 }

@@ -463,12 +463,12 @@ namespace LanmeRen
         // the leading code is parsed.
         del[0] = ' ';
         string[] val = action.Split(del);
-        ulong someID;
+        ulong cardCode;
 
         // If the first token is not a valid ulong, nothing is sent.
-        if (ulong.TryParse(val[0], out someID))
+        if (ulong.TryParse(val[0], out cardCode))
         {
-          string cmdStr = string.Format("{0}|{1}", _cardsButton.UserId, someID);
+          string cmdStr = string.Format("{0}|{1}", _cardsButton.UserId, cardCode);
           App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.EnableCard, cmdStr);
         }
       }
@@ -1110,12 +1110,12 @@ namespace LanmeRen
             busy(true);
             // nameList is built in the same order as name_id_pairs, so the chosen text's index
             // picks the matching pair. IndexOf gives -1 if the text is not found, and nothing is sent.
-            int x = Array.IndexOf(nameList, action);
+            int choice = Array.IndexOf(nameList, action);
 
-            if (x >= 0 && x < name_id_pairs.Length)
+            if (choice >= 0 && choice < name_id_pairs.Length)
             {
               //{ 'd', deviceId, lastLogId }
-              string[] val = name_id_pairs[x].Split(del2, StringSplitOptions.RemoveEmptyEntries);
+              string[] val = name_id_pairs[choice].Split(del2, StringSplitOptions.RemoveEmptyEntries);
               // For the pair "A|12|345" this sends "d|12,345|" followed by the log size setting.
               string cmdStr = string.Format("d|{0},{1}|{2}", val[1], val[2], Settings.LogSizeSettings);
               App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.RefineSearch, cmdStr);

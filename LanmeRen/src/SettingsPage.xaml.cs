@@ -89,9 +89,9 @@ namespace LanmeRen
 
             // Build the page.
             Content = MainSetLayout;
-            ToolbarItem SaveButton = new ToolbarItem { Icon = DependencyService.Get<IAppInfoService>().ResourceName(2) };
-            SaveButton.Clicked += OnSaveButtonClicked;
-            this.ToolbarItems.Add(SaveButton);
+            ToolbarItem saveToolbarItem = new ToolbarItem { Icon = DependencyService.Get<IAppInfoService>().ResourceName(2) };
+            saveToolbarItem.Clicked += OnSaveButtonClicked;
+            this.ToolbarItems.Add(saveToolbarItem);
             #endregion
 
         }

@@ -11,7 +11,7 @@ namespace LanmeRen
         public const int SYSTEM_FAILURE_RESPONSE = -1;
         public const int LOGIN_FAILURE_RESPONSE = -2;
         public const int UNAUTHORIZED_FOR_MOBILE_RESPONSE = -3;
-        public const int CLIENT_VERION_MISMATCH_RESPONSE = -4;
+        public const int CLIENT_VERSION_MISMATCH_RESPONSE = -4;
         public const int HOST_ADDRESS_NOT_FOUND = -5;
         public const int NETWORK_MISMATCH_RESPONSE = -10;
         public const int NETWORK_TIMEOUT_RESPONSE = -20;
@@ -171,10 +171,10 @@ namespace LanmeRen
                     return false;
                 }
 
-                byte[] bytepassword = _crypto.Encrypt(username, aes.modeType.CBC);
-                string stringUsername = _crypto.ByteArrayToString(bytepassword);
-                bytepassword = _crypto.Encrypt(password, aes.modeType.CBC);
-                string stringPassword = _crypto.ByteArrayToString(bytepassword);
+                byte[] encrypted = _crypto.Encrypt(username, aes.modeType.CBC);
+                string stringUsername = _crypto.ByteArrayToString(encrypted);
+                encrypted = _crypto.Encrypt(password, aes.modeType.CBC);
+                string stringPassword = _crypto.ByteArrayToString(encrypted);
                 
                 client.LoginAsync(stringUsername, stringPassword);
                 return true;
@@ -291,8 +291,8 @@ namespace LanmeRen
                     _retryParms.cmd = cmd;
                     _retryParms.sessionid = sessionId;
                     _retryParms.parm1 = data;
-                    byte[] bytepassword = _crypto.Encrypt(data, aes.modeType.CBC);
-                    string stringData = _crypto.ByteArrayToString(bytepassword);
+                    byte[] encrypted = _crypto.Encrypt(data, aes.modeType.CBC);
+                    string stringData = _crypto.ByteArrayToString(encrypted);
                     
                     int uStatus = cmd;
                     client.ExecuteAsync(cmd, sessionId, stringData, uStatus);

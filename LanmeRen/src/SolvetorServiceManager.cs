@@ -83,7 +83,7 @@ namespace LanmeRen
 
         private void StartTask()
         {
-            _shutDownTask._is = false;
+            _shutDownTask.Value = false;
             SendTask = new Task(() => { ExecuteCommandTask(); });
             SendTask.Start();
         }
@@ -99,8 +99,8 @@ namespace LanmeRen
             {
                 // The message ends in "True" or "False"; matching "rue" treats only the first as
                 // connected.
-                _isConnected._is = arg.EndsWith("rue");
-                soapService.CommServiceStatus(_isConnected._is);
+                _isConnected.Value = arg.EndsWith("rue");
+                soapService.CommServiceStatus(_isConnected.Value);
             }
             catch (Exception exc)
             {
@@ -110,9 +110,9 @@ namespace LanmeRen
 
         private void ExecuteCommandTask()
         {
-            while (_shutDownTask._is == false)
+            while (_shutDownTask.Value == false)
             {
-                if ((_CmdQ.Count() > 0) && _isConnected._is == true)
+                if ((_CmdQ.Count() > 0) && _isConnected.Value == true)
                 {
                     // Reset before sending so the loop waits for OnExecuteCmdResult to set the
                     // event, with a 15 second cap, before sending the next command.
@@ -222,7 +222,7 @@ namespace LanmeRen
                 {
                     _threadService.Sleep(10);
                 }
-                _shutDownTask._is = true;
+                _shutDownTask.Value = true;
                 _shutdownSync.Wait(20000);
                 _shutdownSync.Reset();
             }

@@ -7,7 +7,7 @@ namespace LanmeRen
         T _myValue;
         SpinLock sl;
 
-        public T _is
+        public T Value
         {
             get
             {
