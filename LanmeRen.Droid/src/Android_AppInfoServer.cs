@@ -14,8 +14,7 @@ namespace LanmeRen.Droid
             {
                 Context context = Xamarin.Forms.Forms.Context;
                 // Flags 0 asks for no extra package data; only the version name string is read.
-                var versionNumber = context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionName;
-                return versionNumber;
+                return context.PackageManager.GetPackageInfo(context.PackageName, 0).VersionName;
             }
         }
         /// <summary>

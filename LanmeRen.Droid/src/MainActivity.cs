@@ -34,8 +34,6 @@ namespace LanmeRen.Droid
         
             Xamarin.Forms.DependencyService.Register<ToastNotificatorImplementation>();
             ToastNotificatorImplementation.Init(this);
-        
-            var toastNotificator = new ToastNotificatorImplementation();
 
             Android.Util.Log.Info("SOLVETOR", "MelmeTix Started");
 
@@ -53,8 +51,6 @@ namespace LanmeRen.Droid
             LoadApplication(new App());
 
             DisplayMetrics displayMetrics = Resources.DisplayMetrics;
-            int currentWidth = displayMetrics.WidthPixels;
-            float density = displayMetrics.ScaledDensity;
             // dp = pixels / density, truncated; 1080 px at density 2.625 gives 411.
             ScreenWidth = this.ConvertPixelsToDp(displayMetrics.WidthPixels);
             ScreenHeight = this.ConvertPixelsToDp(displayMetrics.HeightPixels);
@@ -63,8 +59,7 @@ namespace LanmeRen.Droid
 
         int ConvertPixelsToDp(float pixelValue)
         {
-            var dp = (int)((pixelValue) / Resources.DisplayMetrics.Density);
-            return dp;
+            return (int)(pixelValue / Resources.DisplayMetrics.Density);
         }
 
         protected override void OnDestroy()

@@ -155,8 +155,7 @@ namespace LanmeRen
                                 }
                             }
 
-                            string btnText = string.Format("{0}\n{1}", devP.DeviceNo, devP.DisplayName);
-                            btn.Text = (btnText);
+                            btn.Text = string.Format("{0}\n{1}", devP.DeviceNo, devP.DisplayName);
                             btn.Device = devP;
                             // Registering the button as an event source makes DevicePoint raise
                             // StatusChanged with the button as sender, which is what
@@ -296,9 +295,9 @@ namespace LanmeRen
                     if (btn.Device != null)
                     {
                         MyCarouselPage carouselPage = new MyCarouselPage(new List<ContentPage>() {
-                        new IoPage(_MyLocation, btn.Device.DeviceNo, "Inputs", InputImages, ((DevicePoint)btn.Device).inputs, InputUserAction),
+                        new IoPage(_MyLocation, btn.Device.DeviceNo, "Inputs", InputImages, btn.Device.inputs, InputUserAction),
                         new DoorViewPage(_MyLocation, btn.Device.DeviceNo, btn.Device.State),
-                        new IoPage(_MyLocation, btn.Device.DeviceNo, "Outputs", OutputImages, ((DevicePoint)btn.Device).outputs, OutputUserAction)});
+                        new IoPage(_MyLocation, btn.Device.DeviceNo, "Outputs", OutputImages, btn.Device.outputs, OutputUserAction)});
                         carouselPage.Title = String.Format("Device {0} IO Status", btn.Device.DeviceNo);
                         // Opens on the door view, which is the middle page between inputs and
                         // outputs.

@@ -172,7 +172,7 @@ namespace LanmeRen
                 IoItem item = new IoItem();
                 item.Name = _doorDevice.DisplayName;
                 // A disabled reader always shows the inactive icon whatever its live state.
-                item.IconName = enabled ? DeviceImages[(int)(_doorDevice.State?1:0)] : DeviceImages[0];
+                item.IconName = enabled ? DeviceImages[_doorDevice.State ? 1 : 0] : DeviceImages[0];
                 _doorDevice.StatusChanged += this.OnDoorDeviceStatusChange;
                 _doorDevice.EventSource.Add(item);
                 item.id = Reader;
@@ -344,7 +344,7 @@ namespace LanmeRen
                             break;
 
                     }
-                    DoChangeState((IoItem)sender, newImageName);
+                    DoChangeState(item, newImageName);
                 }
                 else
                 {
@@ -417,13 +417,13 @@ namespace LanmeRen
                     case 1:// Output 1 tapped
                         // ioKey holds the point number, such as 1, 7 or 8, so it looks up the
                         // matching dictionary entry.
-                        OutputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.outputs[(int)tappedItem.ioKey]);
+                        OutputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.outputs[tappedItem.ioKey]);
                         break;
                     case 2:// Input 7 tapped
-                        InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[(int)tappedItem.ioKey]);
+                        InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[tappedItem.ioKey]);
                         break;
                     case 3:// Input 8 tapped
-                        InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[(int)tappedItem.ioKey]);
+                        InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[tappedItem.ioKey]);
                         break;
                 }
 

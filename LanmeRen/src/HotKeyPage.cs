@@ -41,7 +41,7 @@ namespace LanmeRen {
           if (choice == true) {
             // A false result only means the request could not be sent; the outcome arrives later
             // through the "HE" message.
-            if (!ExecuteHotkeyCmd((HotkeyItem)e.Item)) {
+            if (!ExecuteHotkeyCmd(item)) {
               MiscUtils.ToastError("Command Execution failed, check connectivity!");
             }
           }
@@ -83,8 +83,7 @@ namespace LanmeRen {
 
     private void SendHotkeyCmd() {
       try {
-        string tmpNum = _hotkeysRecvd.ToString();
-        App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.GetHotkeys, tmpNum);
+        App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.GetHotkeys, _hotkeysRecvd.ToString());
       } catch (Exception ex) {
         MiscUtils.DebugException($"SendHotkeyCmd:{ex.Message}");
       }
@@ -92,8 +91,7 @@ namespace LanmeRen {
 
     bool ExecuteHotkeyCmd(HotkeyItem cmd) {
       try {
-        string tmpNum = cmd.commandIndex.ToString();
-        return App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.ExecuteHotkey, tmpNum);
+        return App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.ExecuteHotkey, cmd.commandIndex.ToString());
       } catch (Exception ex) {
         MiscUtils.DebugException($"ExecuteHotkeyCmd:{ex.Message}");
         return false;

@@ -61,9 +61,8 @@ namespace LanmeRen
             // are 18, 19 or 20. The header is 10 smaller and the footer 8 smaller; at a width of
             // 700 that gives 10, 20 and 12.
             var font_sz = 18.0;
-            // Both lookups throw if no IAppInfoService is registered for the platform.
+            // The lookup throws if no IAppInfoService is registered for the platform.
             var width = DependencyService.Get<IAppInfoService>().GetScreenWidth();
-            var scale = DependencyService.Get<IAppInfoService>().GetPixelScale();
             if (width > 350) {
                 font_sz += 1;
             }

@@ -40,7 +40,6 @@ namespace LanmeRen {
 		/// makes int.Parse throw.
 		/// </summary>
 		int convertStatusChar(char state) {
-			string val = state.ToString() ?? "";
 			switch (state) {
 				case 'A': case 'a': return 10;
 				case 'B': case 'b': return 11;
@@ -48,7 +47,7 @@ namespace LanmeRen {
 				case 'D': case 'd': return 13;
 				case 'E': case 'e': return 14;
 				case 'F': case 'f': return 15;
-				default: return int.Parse(val);
+				default: return int.Parse(state.ToString());
 			}
 		}
 

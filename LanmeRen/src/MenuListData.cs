@@ -11,7 +11,6 @@ namespace LanmeRen
 		public MenuListData(int access)
 		{
 			var appInfo = DependencyService.Get<IAppInfoService>();
-			string menuIcon = appInfo.ResourceName(0);
 			if ((access & 1) > 0)
 			{
 				Add(new MenuItem()

@@ -75,8 +75,6 @@ namespace LanmeRen
         // API for DevicePage to get to the dictionary
         public static LocationDef GetLocationPoint(int idx)
         {
-            LocationDef def;
-
             try
             {
                 if (Current == null)
@@ -89,8 +87,7 @@ namespace LanmeRen
                 {
                     if (pt.commandIndex == idx)
                     {
-                        def = new LocationDef(pt);
-                        return (def);
+                        return new LocationDef(pt);
                     }
                 }
 
@@ -394,8 +391,7 @@ namespace LanmeRen
         {
             try
             {
-                string p = string.Format("{0}", loc);
-                App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.SelectLocation, p);
+                App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.SelectLocation, loc.ToString());
             }
             catch (Exception ex)
             {
@@ -406,8 +402,7 @@ namespace LanmeRen
         {
             try
             {
-                string p = string.Format(" ");
-                App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.GetLocations, p);
+                App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.GetLocations, " ");
             }
             catch (Exception ex)
             {
@@ -444,8 +439,7 @@ namespace LanmeRen
             {
                 if (_current_location_index == -1)
                 {
-                    string p = string.Format(" ");
-                    App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.GetStatus, p);
+                    App.instance.netManager.ExecuteCmd(SolvetorServiceManager.MobileCommands.GetStatus, " ");
                 }
             }
             catch (Exception ex)
@@ -828,8 +822,7 @@ namespace LanmeRen
                     PointsItem p = GetLocation(loc);
                     if ((p != null) && (p.myDevices.ContainsKey(dev)) && (p.myDevices[dev].outputs.ContainsKey (output)))
                     {
-                        char oStat = stat[3][i];
-                        p.myDevices[dev].outputs[output].SetStatus(oStat);
+                        p.myDevices[dev].outputs[output].SetStatus(stat[3][i]);
                         
                     }
                 }

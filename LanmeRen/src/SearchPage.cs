@@ -160,7 +160,7 @@ namespace LanmeRen
               Children = 
          {   dummyLabel, _searchBar, activityLayout, _picker, _overLayout
         },
-      Padding = new Thickness (10, (double)paddingAdjust, 10, 5), 
+      Padding = new Thickness (10, paddingAdjust, 10, 5), 
     WidthRequest = 800,
       };
 
@@ -448,10 +448,9 @@ namespace LanmeRen
 
       // Drops the trailing field, and also any other field with the same text as it, because the
       // filter compares by value. The rest become the action-sheet choices.
-      var cmdArray =  rows
+      rows = rows
          .Where(w => w != rows[rows.Length - 1])
           .ToArray();
-      rows = cmdArray;
 
       var cancelString = "Cancel";
 
@@ -893,11 +892,9 @@ namespace LanmeRen
 
       if(!name_id_pairs[name_id_pairs.Length - 1].Contains(validStr))
       {
-        var cmdArray = name_id_pairs
+        name_id_pairs = name_id_pairs
           .Where(w => w != name_id_pairs[name_id_pairs.Length - 1])
           .ToArray();
-
-        name_id_pairs = cmdArray;
       }
 
       return name_id_pairs;

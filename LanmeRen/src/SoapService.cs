@@ -293,9 +293,7 @@ namespace LanmeRen
                     _retryParms.parm1 = data;
                     byte[] encrypted = _crypto.Encrypt(data, aes.modeType.CBC);
                     string stringData = _crypto.ByteArrayToString(encrypted);
-                    
-                    int uStatus = cmd;
-                    client.ExecuteAsync(cmd, sessionId, stringData, uStatus);
+                    client.ExecuteAsync(cmd, sessionId, stringData, cmd);
                     return true;
                 }
             }

@@ -205,7 +205,6 @@ namespace Android.Util
         public int WidthPixels => 1080;
         public int HeightPixels => 1920;
         public float Density => 2.625f;
-        public float ScaledDensity => 2.625f;
     }
 }
 
