@@ -227,13 +227,13 @@ namespace LanmeRen
             item.IconName = DevicePage.InputImages[0];
             switch (p)
             {
-                case 1:
+                case Output1:
                     item.Name = "Output 1 Missing";
                     break;
-                case 2:
+                case Input7:
                     item.Name = "Input 7 Missing";
                     break;
-                case 3:
+                case Input8:
                     item.Name = "Input 8 Missing";
                     break;
             }
@@ -271,21 +271,18 @@ namespace LanmeRen
             {
                 if (sender.GetType() == typeof(IoItem))
                 {
-                    // Row id selects the icon set: 0 uses the reader images, 1 the output images,
-                    // and any other id the input images.
-                    const int ReaderImageRange = 0;
-                    const int OutputImageRange = 1;
-
+                    // Row id selects the icon set: the reader row uses the reader images, output 1
+                    // the output images, and any other id the input images.
                     IoItem item = (IoItem)sender;
                     string[] images;
                     string newImageName = "";
 
                     switch (item.id)
                     {
-                        case ReaderImageRange:
+                        case Reader:
                             images = DeviceImages;
                             break;
-                        case OutputImageRange:
+                        case Output1:
                             images = DevicePage.OutputImages;
                             break;
                         default:                            
@@ -384,9 +381,8 @@ namespace LanmeRen
         {
             if (sender.GetType() == typeof(IoItem))
             {
-                const int ReaderItem = 0;
                 IoItem item = (IoItem)sender;
-                if (item.id == ReaderItem)
+                if (item.id == Reader)
                 {
                     // Only the row's IconName changes here, without the remove and reinsert that
                     // DoChangeState uses.
@@ -405,24 +401,24 @@ namespace LanmeRen
             { 
                 var tappedItem = (IoItem)e.Item;
                 // Row 0 is the reader, whose ioKey holds the location number.
-                int loc = _doorItems[0].ioKey;              
+                int loc = _doorItems[Reader].ioKey;              
 
                 string key = "";
                 switch (tappedItem.id)
                 {
-                    case 0: // Reader tapped
+                    case Reader:
                         key = await _parentPage.DisplayActionSheet("Reader Actions", "Cancel", null, ReaderActionOptions);
                         SendUserReaderCommand(key, tappedItem);
                         break;
-                    case 1:// Output 1 tapped
+                    case Output1:
                         // ioKey holds the point number, such as 1, 7 or 8, so it looks up the
                         // matching dictionary entry.
                         OutputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.outputs[tappedItem.ioKey]);
                         break;
-                    case 2:// Input 7 tapped
+                    case Input7:
                         InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[tappedItem.ioKey]);
                         break;
-                    case 3:// Input 8 tapped
+                    case Input8:
                         InputUserAction(loc, _doorDevice.DeviceNo, _doorDevice.inputs[tappedItem.ioKey]);
                         break;
                 }
@@ -523,7 +519,7 @@ namespace LanmeRen
                 {
                     // Re-runs FindReader so the reader icon reflects the server's state after the
                     // command.
-                    int loc = _doorItems[0].ioKey;
+                    int loc = _doorItems[Reader].ioKey;
                     PresentDoorView(loc, _doorDevice.DisplayName);
                 }
             }
@@ -562,7 +558,7 @@ namespace LanmeRen
                         {
                             // update existing device status from server
                             enabled &= _doorDevice.State;
-                            IoItem ioitem = _doorItems[0];
+                            IoItem ioitem = _doorItems[Reader];
                             string newImg = DeviceImages[enabled ? 1 : 0];
                             DoChangeState(ioitem, newImg);
                         }

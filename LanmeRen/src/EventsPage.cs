@@ -146,7 +146,7 @@ namespace LanmeRen
             {
                 _eventList.ItemsSource = _alarms;
                 _toggleButton.Text = "Events";
-                _toggleButton.Image = (FileImageSource)DependencyService.Get<IAppInfoService>().ResourceName(7);
+                _toggleButton.Image = (FileImageSource)DependencyService.Get<IAppInfoService>().ResourceName((int)FileSrc.EVENT_MENU);
                 Title = "Alarms";
             }
             else

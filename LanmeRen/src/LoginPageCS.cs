@@ -36,7 +36,7 @@ namespace LanmeRen
             public LoginPageCS()
         {
             IAppInfoService appInfo = DependencyService.Get<IAppInfoService>();
-            string setFileName = appInfo.ResourceName(10);
+            string setFileName = appInfo.ResourceName((int)FileSrc.SETTINGS_MENU);
             string logoFileName = appInfo.ResourceName(5);
             int screenHeight = appInfo.GetScreenHeight();
             int screenWidth = appInfo.GetScreenWidth();
@@ -144,7 +144,7 @@ namespace LanmeRen
             string hashData = string.Format("{0}|{1}|{2}", time, user.Password,  DependencyService.Get<IAppInfoService>().AppVersion);
 
             if (!App.instance.netManager.Login(user.Username, hashData, OnLoginNotification))
-                OnLoginNotification(-10);
+                OnLoginNotification(SoapService.NETWORK_MISMATCH_RESPONSE);
         }
 
         //  timer in case the login is hanging
@@ -167,24 +167,24 @@ namespace LanmeRen
             loginButton.IsEnabled = true;
             int access = -1;
             switch (id) {
-                case -20:
+                case SoapService.NETWORK_TIMEOUT_RESPONSE:
                     DisplayAlert("ERROR", "Network Timeout!", "OK");
                     break;
-                case -10:
+                case SoapService.NETWORK_MISMATCH_RESPONSE:
                     DisplayAlert("NETWORK MISMATCH", "Please Connect to the desired Network (Mobile/WIFI) and restart SOLVETOR Mobile", "OK");
                     break;
-                case -1:
+                case SoapService.SYSTEM_FAILURE_RESPONSE:
                     DisplayAlert("ERROR", "Server Error!", "OK");
                     break;
-                case -2:
+                case SoapService.LOGIN_FAILURE_RESPONSE:
                     break;
-                case -3:
+                case SoapService.UNAUTHORIZED_FOR_MOBILE_RESPONSE:
                     DisplayAlert("UNAUTHORIZED", "Mobile access for this user is not authorized", "OK");
                     break;
-                case -4:
+                case SoapService.CLIENT_VERSION_MISMATCH_RESPONSE:
                     DisplayAlert("INCOMPATIBLE", "Please update this app to a version compatible with your server", "OK");
                     break;
-                case -5:
+                case SoapService.HOST_ADDRESS_NOT_FOUND:
                     DisplayAlert(null, "Host address not found on network, please check settings", "OK");
                     break;
                 default:

@@ -48,7 +48,7 @@ namespace LanmeRen
       Title = "  Search";
       BackgroundColor = Color.Black;
 
-      var helpIcon = DependencyService.Get<IAppInfoService>().ResourceName(11);
+      var helpIcon = DependencyService.Get<IAppInfoService>().ResourceName((int)FileSrc.HELP_MENU);
 
       CreateEventListView();
       CreateSearchTypeSelection();

@@ -38,7 +38,7 @@ namespace LanmeRen
         {
             _crypto = new aes();
             _unencryptedReturnCmds = new List<int>();
-            _unencryptedReturnCmds.Add(50);
+            _unencryptedReturnCmds.Add((int)SolvetorServiceManager.MobileCommands.Logout);
             Reset();
         }
 
@@ -55,7 +55,7 @@ namespace LanmeRen
         private MelmeTixServiceClient CreateClient()
         {
             var myBinding = new BasicHttpBinding();
-            myBinding.MaxReceivedMessageSize = 2147483647;
+            myBinding.MaxReceivedMessageSize = Int32.MaxValue;
             myBinding.MaxBufferSize = Int32.MaxValue;
             var myEndpoint = new EndpointAddress(GetEndpointAddress().Uri);
 

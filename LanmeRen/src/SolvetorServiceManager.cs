@@ -186,7 +186,7 @@ namespace LanmeRen
         private void OnLoginResult(object sender, int result)
         {
             // valid login results are positive or below -20
-            if(result > 0 || result < -20)
+            if(result > 0 || result < SoapService.ERROR_RESPONSE_RANGE)
             {
                 // extract the session id from the response
                 _sessionId = ( result >> 4 ) & 0xFFFFFFF;
