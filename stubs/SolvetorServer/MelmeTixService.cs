@@ -1,5 +1,5 @@
 // Stand-in for the access-control server: answers the app's SOAP Login and Execute from the site data
-// and changes that data as the commands ask (shared/PROTOCOL.md). Payloads go through the app's own aes.
+// and changes that data as the commands ask. Payloads go through the app's own aes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -3,7 +3,7 @@ using Xunit;
 namespace LanmeRen.Tests
 {
     /// <summary>
-    /// Jobs 4 to 8: commands, events, locations, device inputs and outputs, door view.
+    /// Commands, events, locations, device inputs and outputs, door view.
     /// </summary>
     public class DeviceJobsTests
     {

@@ -3,7 +3,7 @@ using Xunit;
 namespace LanmeRen.Tests
 {
     /// <summary>
-    /// Jobs 1 to 3: start, settings and log in, driven through the launcher and the server stand-in.
+    /// Start, settings and log in, driven through the launcher and the server stand-in.
     /// </summary>
     public class LoginJobsTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace LanmeRen.Tests
 {
     /// <summary>
-    /// Jobs 9 to 12: searches by code, name and reader, and a card holder's cards.
+    /// Searches by code, name and reader, and a card holder's cards.
     /// </summary>
     public class SearchJobsTests
     {

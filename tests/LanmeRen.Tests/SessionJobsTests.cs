@@ -5,7 +5,7 @@ using Xunit;
 namespace LanmeRen.Tests
 {
     /// <summary>
-    /// Jobs 13 to 16: help, network state, log out and the Android head's services.
+    /// Help, network state, log out and the Android head's services.
     /// </summary>
     public class SessionJobsTests
     {
