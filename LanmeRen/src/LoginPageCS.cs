@@ -36,12 +36,12 @@ namespace LanmeRen
             public LoginPageCS()
         {
             IAppInfoService appInfo = DependencyService.Get<IAppInfoService>();
-            string setFileName = appInfo.ResourceName((int)FileSrc.SETTINGS_MENU);
+            string settingsIcon = appInfo.ResourceName((int)FileSrc.SETTINGS_MENU);
             string logoFileName = appInfo.ResourceName(5);
             int screenHeight = appInfo.GetScreenHeight();
             int screenWidth = appInfo.GetScreenWidth();
 
-            ToolbarItem tbi = new ToolbarItem() { Icon = (FileImageSource)setFileName };
+            ToolbarItem tbi = new ToolbarItem() { Icon = (FileImageSource)settingsIcon };
             tbi.Clicked += OnMenuUpButtonClicked;
             ToolbarItems.Add(tbi);
             BackgroundColor = Color.Black;

@@ -474,11 +474,11 @@ namespace LanmeRen
                     return;
 
                 char[] DeviceDelimiter = new char[] { '!' };
-                char[] HalfDuplexDelimiter = new char[] { '~' };
+                char[] SentenceDelimiter = new char[] { '~' };
 
-                data = MiscUtils.TrimDelimiter(data, HalfDuplexDelimiter[0]);
+                data = MiscUtils.TrimDelimiter(data, SentenceDelimiter[0]);
 
-                string[] sentences = data.Split(HalfDuplexDelimiter, StringSplitOptions.RemoveEmptyEntries);
+                string[] sentences = data.Split(SentenceDelimiter, StringSplitOptions.RemoveEmptyEntries);
                 if (sentences.Length == 0)  // check for failure
                     return; 
 
@@ -579,7 +579,7 @@ namespace LanmeRen
                 if (data.Length > 0)  // if we have data, parse it
                 {
                     char[] LocationDelimiter = new char[] { '|' };
-                    char[] FullDuplexDelimiter = new char[] { '~' };
+                    char[] FieldDelimiter = new char[] { '~' };
                     string errData;
                     if (MiscUtils.ErrorWasReturned(data, "OnGetLocationsResponse", out errData, false) == true)
                         return;
@@ -596,7 +596,7 @@ namespace LanmeRen
                             MiscUtils.IndexedStruct t = MiscUtils.DecodeIndexedParameter(sentence);
                             if (t.index != -1)
                             {
-                                string[] parsedStr = t.name.Split(FullDuplexDelimiter, StringSplitOptions.RemoveEmptyEntries);
+                                string[] parsedStr = t.name.Split(FieldDelimiter, StringSplitOptions.RemoveEmptyEntries);
                                 // Each name must have at least five '~' parts or indexing throws
                                 // and the catch stops parsing. '$' marks an empty field; removing
                                 // "$," first drops its separator too.
@@ -641,9 +641,9 @@ namespace LanmeRen
                 if (data.StartsWith("~-1"))
                     return;
                 
-                string[] FullDuplexDelimiter = { "~|~" };
-                data = MiscUtils.TrimDelimiter(data, FullDuplexDelimiter[0]);
-                string[] sentences = data.Split(FullDuplexDelimiter, StringSplitOptions.RemoveEmptyEntries);
+                string[] SentenceDelimiter = { "~|~" };
+                data = MiscUtils.TrimDelimiter(data, SentenceDelimiter[0]);
+                string[] sentences = data.Split(SentenceDelimiter, StringSplitOptions.RemoveEmptyEntries);
                 char[] ItemDelimiter = { '|' };
                 if (sentences.Length == 0)  // check for failure
                 {
